@@ -1508,7 +1508,7 @@ namespace SPCommon
                             // API版
                             IntPtr f;
                             f = new IntPtr();
-                            Win32APIService.CreateFileNewAPI(dir + prefix + String.Format("{0:00000}", filecount), ref f);
+                            Win32APIService.CreateFileNewAPI(Path.Combine(dir, prefix + String.Format("{0:00000}", filecount)), ref f);
                             using (SafeFileHandle fileHandle = new SafeFileHandle(f, true))
                             using (FileStream fileStream = new FileStream(fileHandle, FileAccess.ReadWrite))
                                 xd.Save(fileStream);
@@ -1526,6 +1526,11 @@ namespace SPCommon
                 }
                 while (itemPosition != null);
 
+                // ページごとの一時ファイルを _lst_<Title>.xml にまとめる
+                if (bFirst)
+                {
+                    JoinListValuePages(dir, prefix, filecount, filename);
+                }
             }
             catch (Exception ex)
             {
@@ -1546,6 +1551,49 @@ namespace SPCommon
 
                 AddErrCounter(skipInfo);
                 return;
+            }
+        }
+
+        /// <summary>
+        /// ページごとの一時ファイルの ListValue を１つの List にまとめて保存し、一時ファイルを削除する
+        /// </summary>
+        private static void JoinListValuePages(String dir, String prefix, int filecount, String filename)
+        {
+            XmlDocument xd = new XmlDocument();
+            xd.AppendChild(xd.CreateXmlDeclaration("1.0", "UTF-8", null));
+            XmlElement xelmR = xd.CreateElement("List");
+            xd.AppendChild(xelmR);
+            for (var p = 0; p < filecount; p++)
+            {
+                XmlDocument xdp = new XmlDocument();
+                xdp.Load(Path.Combine(dir, prefix + String.Format("{0:00000}", p)));
+                foreach (XmlNode xn in xdp.DocumentElement.ChildNodes)
+                {
+                    xelmR.AppendChild(xd.ImportNode(xn, true));
+                }
+            }
+
+            if (GlobalConnectValues.connectValues.OverMaxPath == true)
+            {
+                // API版
+                IntPtr f = new IntPtr();
+                Win32APIService.CreateFileNewAPI(Path.Combine(dir, filename), ref f);
+                using (SafeFileHandle fileHandle = new SafeFileHandle(f, true))
+                using (FileStream fileStream = new FileStream(fileHandle, FileAccess.ReadWrite))
+                    xd.Save(fileStream);
+                for (var p = 0; p < filecount; p++)
+                {
+                    Win32APIService.DeleteFileAPI(Path.Combine(dir, prefix + String.Format("{0:00000}", p)));
+                }
+            }
+            else
+            {
+                // 通常版
+                xd.Save(Path.Combine(dir, filename));
+                for (var p = 0; p < filecount; p++)
+                {
+                    File.Delete(Path.Combine(dir, prefix + String.Format("{0:00000}", p)));
+                }
             }
         }
 
