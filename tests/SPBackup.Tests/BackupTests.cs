@@ -149,6 +149,16 @@ namespace SPBackup.Tests
         }
 
         [Fact]
+        public void Cancel_StopsTheRun()
+        {
+            TestTenant.SignIn(_backup);
+            SPBMain.cToken.Cancel();
+
+            Assert.Throws<OperationCanceledException>(() => SPBMain.ExecBackup(new List<string> { SiteUrl }));
+            Assert.False(File.Exists(Local("Docs/a.txt")));
+        }
+
+        [Fact]
         public void FreeEdition_RefusesGroupAndPersonalSites()
         {
             TestTenant.SignIn(_backup);

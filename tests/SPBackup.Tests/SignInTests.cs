@@ -34,5 +34,32 @@ namespace SPBackup.Tests
                 TestTenant.Remove(site);
             }
         }
+
+        [Fact]
+        public void GetWebs_LeavesOutPersonalAndPublicSites()
+        {
+            string publicHost = TestTenant.AddWeb("contoso-public.sharepoint.com", "/", "<Web Title=\"Public\" />");
+            try
+            {
+                TestTenant.SignIn();
+                TreeNode root = SPBMain.GetWebs();
+
+                Assert.NotNull(Find(root, "https://contoso.sharepoint.com"));
+                Assert.Null(Find(root, "https://contoso-my.sharepoint.com"));
+                Assert.Null(Find(root, "https://contoso-public.sharepoint.com"));
+            }
+            finally
+            {
+                TestTenant.Remove(publicHost);
+            }
+        }
+
+        [Fact]
+        public void GetWebs_UnknownClientId_IsRefused()
+        {
+            TestTenant.SignIn().EntraID_ClinetID = "00000000-0000-0000-0000-000000000000";
+
+            Assert.Null(SPBMain.GetWebs());
+        }
     }
 }
