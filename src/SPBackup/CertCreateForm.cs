@@ -205,17 +205,9 @@ namespace SPBackup
             Cursor preCursor = Cursor.Current;
             try
             {
-                // 既存の pfx は上書きしない
-                string pfxPath = Path.Combine(folder, baseName + PFX_EXT);
-                if (File.Exists(pfxPath))
-                {
-                    MessageBox.Show(this, CultureControl.GetResString("FRM_CERT_ERR_EXISTS") + " : " + pfxPath,
-                        this.Text, MessageBoxButtons.OK, MessageBoxIcon.Warning);
-                    return;
-                }
-
+                // 既存の pfx は上書きしない（CreateCertificate が拒否する）
                 Cursor.Current = Cursors.WaitCursor;
-                pfxPath = CreateCertificate(this.textSubject.Text.Trim(), (int)this.numericYears.Value, folder, baseName);
+                string pfxPath = CreateCertificate(this.textSubject.Text.Trim(), (int)this.numericYears.Value, folder, baseName);
                 string cerPath = Path.ChangeExtension(pfxPath, CER_EXT);
                 using (NetX509Certificate2 cer = new NetX509Certificate2(cerPath))
                 {

@@ -32,9 +32,9 @@ namespace SPCommon
         private class GroupPage
         {
             [DataMember(Name = "value")]
-            public List<AadGroupModel> value;
+            public List<AadGroupModel> value = null;
             [DataMember(Name = "@odata.nextLink")]
-            public string nextLink;
+            public string nextLink = null;
         }
 
         /// <summary>
