@@ -1581,18 +1581,23 @@ namespace SPCommon
                 using (SafeFileHandle fileHandle = new SafeFileHandle(f, true))
                 using (FileStream fileStream = new FileStream(fileHandle, FileAccess.ReadWrite))
                     xd.Save(fileStream);
-                for (var p = 0; p < filecount; p++)
-                {
-                    Win32APIService.DeleteFileAPI(Path.Combine(dir, prefix + String.Format("{0:00000}", p)));
-                }
             }
             else
             {
                 // 通常版
                 xd.Save(Path.Combine(dir, filename));
-                for (var p = 0; p < filecount; p++)
+            }
+
+            for (var p = 0; p < filecount; p++)
+            {
+                string page = Path.Combine(dir, prefix + String.Format("{0:00000}", p));
+                if (GlobalConnectValues.connectValues.OverMaxPath == true)
                 {
-                    File.Delete(Path.Combine(dir, prefix + String.Format("{0:00000}", p)));
+                    Win32APIService.DeleteFileAPI(page);
+                }
+                else
+                {
+                    File.Delete(page);
                 }
             }
         }
