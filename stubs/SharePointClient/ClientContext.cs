@@ -1,5 +1,5 @@
 // Stand-in for SharePoint's client library (CSOM), working on the stand-in tenant folder named by the
-// environment variable SPSTUB_TENANT (see shared/STANDIN.md). Not Microsoft's code: written from its callers.
+// environment variable SPSTUB_TENANT. Not Microsoft's code: written from its callers.
 // This file: the context, the base client objects, the Include extension and the tenant folder reader.
 using System;
 using System.Collections;
@@ -61,6 +61,11 @@ namespace Microsoft.SharePoint.Client
                 batch = pending.ToArray();
                 pending.Clear();
             }
+
+            // A host that the tenant folder does not hold has no name to resolve; <name>-admin goes with <name>.
+            string held = IsAdminHost ? Host.Remove(Host.Split('.')[0].Length - 6, 6) : Host;
+            if (!Directory.Exists(TenantFolder.Dir(held, "")))
+                throw new WebException("The remote name could not be resolved: '" + Host + "'", WebExceptionStatus.NameResolutionFailure);
 
             var executor = new WebRequestExecutor();
             ExecutingWebRequest?.Invoke(this, new WebRequestEventArgs(executor));

@@ -1,5 +1,5 @@
 // Stand-in for SharePoint's client library (CSOM), working on the stand-in tenant folder named by the
-// environment variable SPSTUB_TENANT (see shared/STANDIN.md). Not Microsoft's code: written from its callers.
+// environment variable SPSTUB_TENANT. Not Microsoft's code: written from its callers.
 // This file: lists, their fields and items, CAML queries with paging, and the field value types.
 using System;
 using System.Collections.Generic;
@@ -170,7 +170,7 @@ namespace Microsoft.SharePoint.Client
             return result;
         }
 
-        // All items, ordered by ID; InRoot marks those directly in the list's root folder.
+        // All items, ordered by ID.
         internal List<ListItem> ReadItems()
         {
             Refresh();
@@ -188,7 +188,7 @@ namespace Microsoft.SharePoint.Client
             foreach (XElement e in Web.Children(element, "Items", "Item"))
             {
                 int id = int.Parse((string)e.Attribute("ID"), CultureInfo.InvariantCulture);
-                var item = new ListItem(id, true);
+                var item = new ListItem(id);
                 item.FieldValues["ID"] = id;
                 foreach (Field f in declared)
                     item.FieldValues[f.InternalName] = f.ParseValue(e.Elements("Value").FirstOrDefault(v => (string)v.Attribute("Name") == f.InternalName));
@@ -211,7 +211,7 @@ namespace Microsoft.SharePoint.Client
                 if (!isFolder && name == TenantFolder.WebFile) continue;
                 if (isFolder && top && name == "Forms") continue;
                 FileSystemInfo info = isFolder ? (FileSystemInfo)new DirectoryInfo(path) : new FileInfo(path);
-                var item = new ListItem(items.Count + 1, top);
+                var item = new ListItem(items.Count + 1);
                 item.FieldValues["ID"] = item.Id;
                 item.FieldValues["FileLeafRef"] = name;
                 item.FieldValues["FileDirRef"] = url;
@@ -340,15 +340,13 @@ namespace Microsoft.SharePoint.Client
 
     public class ListItem : ClientObject
     {
-        internal ListItem(int id, bool inRoot)
+        internal ListItem(int id)
         {
             Id = id;
-            InRoot = inRoot;
             MarkLoaded();
         }
 
         internal int Id { get; }
-        internal bool InRoot { get; }
 
         public Dictionary<string, object> FieldValues { get; } = new Dictionary<string, object>();
 
@@ -378,11 +376,10 @@ namespace Microsoft.SharePoint.Client
             Match m = Regex.Match(viewXml, @"<RowLimit[^>]*>\s*(\d+)\s*</RowLimit>", RegexOptions.IgnoreCase);
             int rowLimit = m.Success ? int.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture) : 100;
             if (rowLimit <= 0) rowLimit = 100;
-            bool recursiveAll = Regex.IsMatch(viewXml, @"Scope\s*=\s*['""]RecursiveAll['""]", RegexOptions.IgnoreCase);
             m = Regex.Match(pagingInfo, @"p_ID=(\d+)");
             int afterId = m.Success ? int.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture) : 0;
 
-            List<ListItem> rest = list.ReadItems().Where(i => (recursiveAll || i.InRoot) && i.Id > afterId).ToList();
+            List<ListItem> rest = list.ReadItems().Where(i => i.Id > afterId).ToList();
             List<ListItem> page = rest.Take(rowLimit).ToList();
             position = rest.Count > page.Count
                 ? new ListItemCollectionPosition { PagingInfo = "Paged=TRUE&p_ID=" + page[page.Count - 1].Id.ToString(CultureInfo.InvariantCulture) }

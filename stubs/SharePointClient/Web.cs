@@ -1,5 +1,5 @@
 // Stand-in for SharePoint's client library (CSOM), working on the stand-in tenant folder named by the
-// environment variable SPSTUB_TENANT (see shared/STANDIN.md). Not Microsoft's code: written from its callers.
+// environment variable SPSTUB_TENANT. Not Microsoft's code: written from its callers.
 // This file: webs, site users, folders and files.
 using System;
 using System.Collections.Generic;

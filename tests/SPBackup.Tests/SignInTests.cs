@@ -55,6 +55,17 @@ namespace SPBackup.Tests
         }
 
         [Fact]
+        public void GetWebs_WrongTenantName_ListsNoSite()
+        {
+            TestTenant.SignIn().TenantName = "fabrikam";
+
+            TreeNode root = SPBMain.GetWebs();
+
+            Assert.Equal("fabrikam", root.Text);
+            Assert.Empty(root.Nodes);
+        }
+
+        [Fact]
         public void GetWebs_UnknownClientId_IsRefused()
         {
             TestTenant.SignIn().EntraID_ClinetID = "00000000-0000-0000-0000-000000000000";
