@@ -438,6 +438,7 @@ namespace SPBackup
 
                 this.treeViewSite.UseWaitCursor = false;
                 this.btnExec.Text = CultureControl.GetResString("FRM_MAIN_BTN_EXEC");
+                this.btnExec.Enabled = true;
                 this.menuSignin.Enabled = true;
                 this.menuInstall.Enabled = true;
                 this.menuReg.Enabled = true;

@@ -27,6 +27,7 @@ namespace SPBackup
     {
         private const int MAX_LOG_FILES = 20;
         private const int LOG_DAYS = 7;
+        private const string MAP_FILE = "TELVOLIXLogMap.txt";
 
         public static string Create(string outputZipPath, out string mapPathOut)
         {
@@ -83,7 +84,7 @@ namespace SPBackup
                 // 対応表をログフォルダに保存
                 if (mask.Count > 0 && Directory.Exists(logDir))
                 {
-                    mapPathOut = Path.Combine(logDir, "TELVOLIXLogMap.txt");
+                    mapPathOut = Path.Combine(logDir, MAP_FILE);
                     mask.SaveMap(mapPathOut);
                 }
 
@@ -192,7 +193,9 @@ namespace SPBackup
 
             // Only files written in the last 7 days are taken, newest first, with at most 20
             // files. Example: 30 matching files from yesterday give the newest 20.
+            // 対応表も名前がパターンに合うが、実値を含むので入れない
             List<FileInfo> files = Directory.GetFiles(logDir, "TELVOLIX*.txt")
+                .Where(f => !Path.GetFileName(f).Equals(MAP_FILE, StringComparison.OrdinalIgnoreCase))
                 .Select(f => new FileInfo(f))
                 .Where(f => f.LastWriteTime > DateTime.Now.AddDays(-LOG_DAYS))
                 .OrderByDescending(f => f.LastWriteTime)

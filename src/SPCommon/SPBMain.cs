@@ -57,6 +57,7 @@ namespace SPCommon
         private const int DOWNLOAD_MAX_RETRY = 5;
         private const int DOWNLOAD_RETRY_WAIT_SEC = 5;
         private const int DOWNLOAD_RETRY_WAIT_MAX_SEC = 300;   // 429/503/Retry-After の上限
+        private const string DOWNLOAD_TMP_SUFFIX = ".$~^eobdltmp^~$";  // ダウンロード中の一時ファイル（保存先ファイル名の後ろに付ける）
 
         // ExecuteQuery の無限リトライを防ぐ上限（短い一時障害を救うため最小限のリトライを持たせる）
         private const int EXECUTEQUERY_MAX_RETRY = 3;
@@ -916,6 +917,10 @@ namespace SPCommon
                                         }
                                     }
                                 }
+                                catch (OperationCanceledException)
+                                {
+                                    throw;
+                                }
                                 catch (Exception fileEx)
                                 {
                                     //バイナリ等でファイルが書き込めなくなった場合等は途中で何もなかったように出力してるので
@@ -1019,6 +1024,10 @@ namespace SPCommon
                                     SPOther.WriteErrorDetail(fileEx, "File Name: " + filename);
                                     AddErrCounter(filename);
                                 }
+                                catch (OperationCanceledException)
+                                {
+                                    throw;
+                                }
                                 catch (Exception fileEx)
                                 {
                                     //バイナリ等でファイルが書き込めなくなった場合等は途中で何もなかったように出力してるので
@@ -1051,6 +1060,10 @@ namespace SPCommon
                     }
                 }
                 while (itemPosition != null);
+            }
+            catch (OperationCanceledException)
+            {
+                throw;
             }
             catch (Exception ex)
             {
@@ -1299,16 +1312,17 @@ namespace SPCommon
                                 xelmBs[Ix].AppendChild(xndBs[Ix]);
                             }
 
-                            // 添付ファイル出力
-                            if ((lstType == BaseType.GenericList) &&
+                            // 添付ファイル出力（添付を無効にしたリストには Attachments 列がない）
+                            if ((lstType == BaseType.GenericList) && itm.FieldValues.ContainsKey(ATTACH_URLNAME) &&
                                 ((bool)itm[ATTACH_URLNAME] == true))
                             {
                                 // 添付ファイル URL取得
                                 string atchUrl = strRootFolder.TrimEnd('/') + "/" + ATTACH_URLNAME + "/" + itm["ID"].ToString();
-                                Folder oAttachFolder = GlobalConnectValues.connectValues.SPClientContext.Web.GetFolderByServerRelativeUrl(atchUrl);
-                                // ファイル情報を取得
+                                Folder oAttachFolder = null;
+                                // ファイル情報を取得（リトライで作り直したコンテキストからフォルダを取る）
                                 ExecuteQueryWithRetry(() =>
                                 {
+                                    oAttachFolder = GlobalConnectValues.connectValues.SPClientContext.Web.GetFolderByServerRelativeUrl(atchUrl);
                                     GlobalConnectValues.connectValues.SPClientContext.Load(oAttachFolder, f => f.Folders, f => f.Files, f => f.Name, f => f.ServerRelativeUrl);
                                 }, "GetListValues Attachments LIST ID: " + lstid.ToString());
 
@@ -1402,6 +1416,10 @@ namespace SPCommon
                                                 }
                                             }
                                         }
+                                        catch (OperationCanceledException)
+                                        {
+                                            throw;
+                                        }
                                         catch (Exception attEx)
                                         {
                                             //バイナリ等でファイルが書き込めなくなった場合等は途中で何もなかったように出力してるので
@@ -1490,6 +1508,10 @@ namespace SPCommon
                                             SPOther.WriteErrorDetail(attEx, "File Name: " + atchFile);
                                             AddErrCounter(atchFile);
                                         }
+                                        catch (OperationCanceledException)
+                                        {
+                                            throw;
+                                        }
                                         catch (Exception attEx)
                                         {
                                             //バイナリ等でファイルが書き込めなくなった場合等は途中で何もなかったように出力してるので
@@ -1531,6 +1553,10 @@ namespace SPCommon
                 {
                     JoinListValuePages(dir, prefix, filecount, filename);
                 }
+            }
+            catch (OperationCanceledException)
+            {
+                throw;
             }
             catch (Exception ex)
             {
@@ -1639,6 +1665,8 @@ namespace SPCommon
                             "Download retry {0}/{1} after {2}s (reason: {3}) : {4}",
                             retry, DOWNLOAD_MAX_RETRY, waitSec, DescribeWebException(wex), fileUrl));
                         SPOther.DebugLog(0, string.Format("Download retry {0}/{1} wait={2}s : {3}", retry, DOWNLOAD_MAX_RETRY, waitSec, fileUrl));
+                        // エラー応答を閉じて接続を返す
+                        wex.Response?.Close();
 
                         WaitWithCancel(waitSec);
                         continue;
@@ -1647,6 +1675,7 @@ namespace SPCommon
                     // リトライ対象外 or リトライ上限到達 → ログに残してスキップ（このファイルのバックアップを諦める）
                     SPOther.WriteErrorDetail(wex, "Download failed (skipped): " + fileUrl);
                     SPOther.WriteInfoText(wex.Message.ToString());
+                    wex.Response?.Close();
                     return false;
                 }
                 catch (Exception ex)
@@ -1683,17 +1712,19 @@ namespace SPCommon
             downloadreq.ReadWriteTimeout = 600000; // 600秒のタイムアウト設定
 
 
+            // 既存のバックアップを失わないよう、一時ファイルに書き終えてから置き換える
+            string tmpname = filename + DOWNLOAD_TMP_SUFFIX;
             FileStream objfs = null;
             IntPtr fh;
             fh = new IntPtr();
             if (GlobalConnectValues.connectValues.OverMaxPath == true)
             {
-                Win32APIService.CreateFileNewAPI(filename, ref fh);
+                Win32APIService.CreateFileNewAPI(tmpname, ref fh);
                 objfs = new FileStream(new SafeFileHandle(fh, true), FileAccess.ReadWrite);
             }
             else
             {
-                objfs = new FileStream(filename, FileMode.Create);
+                objfs = new FileStream(tmpname, FileMode.Create);
             }
 
             // DownloadStreamをusingで括って自動で後始末します
@@ -1736,6 +1767,16 @@ namespace SPCommon
                     }
                 }
                 // ここでrespStreamとdwonloadRespが順次破棄される
+            }
+
+            if (GlobalConnectValues.connectValues.OverMaxPath == true)
+            {
+                Win32APIService.MoveFileAPI(tmpname, filename);
+            }
+            else
+            {
+                File.Delete(filename);
+                File.Move(tmpname, filename);
             }
 
             Console.WriteLine("File downloaded to " + filename);
@@ -1831,6 +1872,8 @@ namespace SPCommon
 
         private static void DeletePartialFile(string filename)
         {
+            // 書きかけは一時ファイル（既存のバックアップは残す）
+            filename = filename + DOWNLOAD_TMP_SUFFIX;
             try
             {
                 if (GlobalConnectValues.connectValues.OverMaxPath == true)

@@ -15,6 +15,8 @@ namespace SPCommon
     {
         private const long CHUNK_SIZE = 8 * 1024 * 1024;   // 8 MB
         private const string TENANT_DIR_SUFFIX = "_sharepoint_com";
+        // バックアップの日時は UTC（Z 付きは UTC のまま、無しは UTC とみなす）
+        private const DateTimeStyles UTC_STYLES = DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal;
 
         // 実行の集計
         private static int _folders = 0;
@@ -458,7 +460,7 @@ namespace SPCommon
                                     _authors[fileRef] = new int[] { a, TryUserId(editor, out e) ? e : a };
 
                                 DateTime c, m;
-                                if (fileRef != null && DateTime.TryParse(created, out c) && DateTime.TryParse(modified, out m))
+                                if (fileRef != null && DateTime.TryParse(created, CultureInfo.CurrentCulture, UTC_STYLES, out c) && DateTime.TryParse(modified, CultureInfo.CurrentCulture, UTC_STYLES, out m))
                                     _times[fileRef] = new DateTime[] { DateTime.SpecifyKind(c, DateTimeKind.Utc), DateTime.SpecifyKind(m, DateTimeKind.Utc) };
                             }
                             else if (rd.NodeType == XmlNodeType.Element && rd.Depth == 2 && (rd.Name == "FileRef" || rd.Name == "Author" || rd.Name == "Editor" || rd.Name == "Created" || rd.Name == "Modified"))
@@ -1071,9 +1073,9 @@ namespace SPCommon
         // ---- 日付は既定の書式で解釈できない場合はインバリアントで解釈する（例 2021-07-21T12:20:46Z）
         private static bool TryDate(string v, out DateTime d)
         {
-            // Tries the current culture first, then the invariant culture. Either way the result
-            // is marked UTC without conversion.
-            if (DateTime.TryParse(v, out d) || DateTime.TryParse(v, CultureInfo.InvariantCulture, DateTimeStyles.None, out d))
+            // Tries the current culture first, then the invariant culture. A value with a zone
+            // designator is converted to UTC, and one without is taken as UTC.
+            if (DateTime.TryParse(v, CultureInfo.CurrentCulture, UTC_STYLES, out d) || DateTime.TryParse(v, CultureInfo.InvariantCulture, UTC_STYLES, out d))
             {
                 d = DateTime.SpecifyKind(d, DateTimeKind.Utc);
                 return true;
@@ -1252,7 +1254,11 @@ namespace SPCommon
                     ClientContext sctx = GlobalConnectValues.connectValues.AuthManager.GetContext(siteUrl);
                     // 1800 × 1000 ms is 30 minutes per request.
                     sctx.RequestTimeout = 1800 * 1000;   // 30 分
-                    return Tuple.Create(sctx, sctx.Web.GetList(listSR));
+                    List slist = sctx.Web.GetList(listSR);
+                    // エラー一覧に書くリスト名を先に読み込んでおく
+                    sctx.Load(slist, x => x.Title);
+                    sctx.ExecuteQuery();
+                    return Tuple.Create(sctx, slist);
                 },
                 (batch, state, local) =>
                 {

@@ -90,5 +90,14 @@ namespace SPCommon
         {
             File.Delete(LongPath(path));
         }
+
+        /// <summary>
+        /// ファイルを移動する（移動先のファイルは置き換える）
+        /// </summary>
+        public static void MoveFileAPI(string src, string dest)
+        {
+            File.Delete(LongPath(dest));
+            File.Move(LongPath(src), LongPath(dest));
+        }
     }
 }

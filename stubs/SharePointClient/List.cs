@@ -116,6 +116,12 @@ namespace Microsoft.SharePoint.Client
             get { return TenantFolder.ParseEnum(Attr("BaseType"), BaseType.GenericList); }
         }
 
+        // A generic list with EnableAttachments='false' has no Attachments field and no such item value.
+        internal bool EnableAttachments
+        {
+            get { return Attr("EnableAttachments") == null || TenantFolder.ParseBool(Attr("EnableAttachments")); }
+        }
+
         internal string ServerRelativeUrl
         {
             get { return web.WebPath + "/" + (Attr("Url") ?? "").Replace('\\', '/').Trim('/'); }
@@ -166,7 +172,7 @@ namespace Microsoft.SharePoint.Client
             result.AddRange(declared.Where(f => f.InternalName != "Title"));
             result.Add(new Field("Created", "DateTime"));
             result.Add(new Field("Modified", "DateTime"));
-            result.Add(new Field("Attachments", "Attachments"));
+            if (EnableAttachments) result.Add(new Field("Attachments", "Attachments"));
             return result;
         }
 
@@ -195,7 +201,7 @@ namespace Microsoft.SharePoint.Client
                 item.FieldValues["Created"] = e.Attribute("Created") != null ? TenantFolder.ParseUtc((string)e.Attribute("Created")) : webTime;
                 item.FieldValues["Modified"] = e.Attribute("Modified") != null ? TenantFolder.ParseUtc((string)e.Attribute("Modified")) : webTime;
                 string attachments = Path.Combine(dir, "Attachments", id.ToString(CultureInfo.InvariantCulture));
-                item.FieldValues["Attachments"] = Directory.Exists(attachments) && Directory.GetFiles(attachments).Length > 0;
+                if (EnableAttachments) item.FieldValues["Attachments"] = Directory.Exists(attachments) && Directory.GetFiles(attachments).Length > 0;
                 items.Add(item);
             }
             return items.OrderBy(i => i.Id).ToList();

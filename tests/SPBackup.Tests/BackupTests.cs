@@ -10,7 +10,7 @@ namespace SPBackup.Tests
 {
     /// <summary>
     /// A site made for each test: a library "Docs" (a.txt, Sub/b.txt), a generic list "Items" with one
-    /// attachment and a hidden list "Secret".
+    /// attachment, a generic list "Plain" with attachments disabled and a hidden list "Secret".
     /// </summary>
     public class BackupTests : IDisposable
     {
@@ -34,6 +34,8 @@ namespace SPBackup.Tests
                 "<Item ID='1' Created='2024-01-02T03:04:05Z' Modified='2024-02-03T04:05:06Z'><Value Name='Title'>One</Value><Value Name='Color'>Red</Value></Item>" +
                 "<Item ID='2' Created='2024-01-02T03:04:05Z' Modified='2024-02-03T04:05:06Z'><Value Name='Title'>Two</Value></Item>" +
                 "</Items></List>" +
+                "<List Id='{0b000000-0000-0000-0000-000000000004}' Title='Plain' Url='Lists/Plain' BaseType='GenericList' EnableAttachments='false'>" +
+                "<Fields><Field Name='Title' Type='Text' /></Fields><Items><Item ID='1'><Value Name='Title'>P</Value></Item></Items></List>" +
                 "<List Id='{0b000000-0000-0000-0000-000000000003}' Title='Secret' Url='Lists/Secret' BaseType='GenericList' Hidden='true'>" +
                 "<Fields><Field Name='Title' Type='Text' /></Fields><Items><Item ID='1'><Value Name='Title'>S</Value></Item></Items></List>" +
                 "</Lists></Web>");
@@ -81,6 +83,7 @@ namespace SPBackup.Tests
             items.Load(Local("Lists/Items/_lst_Items.xml"));
             Assert.Equal("Red", items.SelectSingleNode("/List/ListValue[ID='1']/Color").InnerText);
             Assert.Equal("attached", File.ReadAllText(Local("Lists/Items/Attachments/1/note.txt")));
+            Assert.Equal(1, Rows(Local("Lists/Plain/_lst_Plain.xml")));
             // the pages are joined and removed; the hidden list is left out while Hidden is off
             Assert.Empty(Directory.GetFiles(_backup, "$~^eobxmltmp^~$*", SearchOption.AllDirectories));
             Assert.False(Directory.Exists(Local("Lists/Secret")));
@@ -146,6 +149,42 @@ namespace SPBackup.Tests
 
             Assert.Equal(new[] { Local("Docs/a.txt") }, SPBMain.ErrCounter);
             Assert.Equal("bravo", File.ReadAllText(Local("Docs/Sub/b.txt")));
+        }
+
+        /// <summary>Deletes a file when the backup names the local file that it is about to download.</summary>
+        private sealed class DeleteOnDownload : StringWriter
+        {
+            private readonly string _local, _remote;
+
+            public DeleteOnDownload(string local, string remote) { _local = local; _remote = remote; }
+
+            public override void Write(string value)
+            {
+                if (value.TrimEnd() == _local) File.Delete(_remote);
+            }
+        }
+
+        [Fact]
+        public void FailedDownload_KeepsTheEarlierBackupOfAChangedFile()
+        {
+            TestTenant.SignIn(_backup);
+            SPBMain.ExecBackup(new List<string> { SiteUrl });
+            // a.txt changes on the server, then is gone when its download starts
+            TestTenant.AddFile(_siteDir, "Docs/a.txt", "changed", ModA.AddDays(1));
+            TextWriter console = Console.Out;
+            Console.SetOut(new DeleteOnDownload(Local("Docs/a.txt"), Path.Combine(_siteDir, "Docs", "a.txt")));
+            try
+            {
+                TestTenant.SignIn(_backup);
+                SPBMain.ExecBackup(new List<string> { SiteUrl });
+            }
+            finally
+            {
+                Console.SetOut(console);
+            }
+
+            Assert.Equal(new[] { Local("Docs/a.txt") }, SPBMain.ErrCounter);
+            Assert.Equal("alpha", File.ReadAllText(Local("Docs/a.txt")));
         }
 
         [Fact]

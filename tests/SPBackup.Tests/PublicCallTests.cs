@@ -204,6 +204,14 @@ namespace SPBackup.Tests
                     Assert.Contains("<TenantName>tenant_001</TenantName>", all);
                     Assert.Contains("CertThumbprint: thumb_001", all);
                 }
+
+                // A second package leaves out the map that the first one saved in the log folder.
+                string zip2 = Path.Combine(t.Dir, "support2.zip");
+                EntryDomain.Run(t.Dir, CreateSupportLog, new[] { zip2, pfx });
+                using (ZipArchive archive = ZipFile.OpenRead(zip2))
+                {
+                    Assert.DoesNotContain(archive.Entries, e => e.Name == "TELVOLIXLogMap.txt");
+                }
             }
         }
     }
