@@ -588,7 +588,8 @@ namespace SPCommon
                                 continue;
                             }
                             string[] mailAdress = aad.mail.Split('@');
-                            _groupbuff.Add(mailAdress[0].ToLower(), "");
+                            // 別ドメインで同じ名前のグループがあっても止めない
+                            _groupbuff[mailAdress[0].ToLower()] = "";
                         }
                     }
                 }

@@ -187,6 +187,36 @@ namespace SPBackup.Tests
             Assert.Equal("alpha", File.ReadAllText(Local("Docs/a.txt")));
         }
 
+        private static void BackUpInAFreshDomain()
+        {
+            string[] arg = (string[])EntryDomain.Arg;
+            TestTenant.SignIn(arg[0]);
+            SPBMain.ExecBackup(new List<string> { arg[1] });
+        }
+
+        [Fact]
+        public void GroupsSharingAMailName_DoNotStopTheBackup()
+        {
+            // The group list is read once a process, so the backup runs in a fresh AppDomain.
+            string directory = Path.Combine(TestTenant.Folder, "directory.xml");
+            string before = File.ReadAllText(directory);
+            File.WriteAllText(directory, before.Replace("</Directory>",
+                "<Group id='0b6c2f4e-0000-0000-0000-000000000001' displayName='Sales JP' mail='salesteam@contoso.co.jp' /></Directory>"));
+            try
+            {
+                using (TempFolder t = new TempFolder())
+                {
+                    EntryDomain.EmitExe(t.Dir);
+                    EntryDomain.Run(t.Dir, BackUpInAFreshDomain, new[] { _backup, SiteUrl });
+                }
+            }
+            finally
+            {
+                File.WriteAllText(directory, before);
+            }
+            Assert.Equal("alpha", File.ReadAllText(Local("Docs/a.txt")));
+        }
+
         [Fact]
         public void Cancel_StopsTheRun()
         {
