@@ -768,7 +768,6 @@ namespace SPCommon
             List oList = null;
             ListItemCollectionPosition itemPosition = null;
             int rowLimit;
-            Guid lstidForLog;
 
             try
             {
@@ -787,14 +786,13 @@ namespace SPCommon
                     qry.ViewXml = String.Format("<View Scope='RecursiveAll'><ViewFields>" +
                                     "<FieldRef Name='{0}'/><FieldRef Name='{1}'/><FieldRef Name='{2}'/><FieldRef Name='{3}'/><FieldRef Name='{4}'/>" +
                                     "</ViewFields><RowLimit>{5}</RowLimit></View>", INTERNAL_FSOBJ_TYPE, INTERNAL_PATHNAME, INTERNAL_FILENAME, INTERNAL_CREATED, INTERNAL_MIDIFIED, rowLimit);
-                    lstidForLog = lstid;
 
                     ExecuteQueryWithRetry(() =>
                     {
                         oList = GlobalConnectValues.connectValues.SPClientContext.Web.Lists.GetById(lstid);
                         itms = oList.GetItems(qry);
                         GlobalConnectValues.connectValues.SPClientContext.Load(itms);
-                    }, "GetListFiles LIST ID: " + lstidForLog.ToString());
+                    }, "GetListFiles LIST ID: " + lstid.ToString());
 
                     itemPosition = itms.ListItemCollectionPosition;
 
@@ -832,7 +830,7 @@ namespace SPCommon
                                         Win32APIService.CreateDirectoryAPI(filedir);
                                     }
                                     // is folder
-                                    if (int.Parse(item[INTERNAL_FSOBJ_TYPE].ToString()) == 1)
+                                    if (int.Parse(item[INTERNAL_FSOBJ_TYPE].ToString()) == FOTypeFolder)
                                     {
                                         if (!Win32APIService.DirectoryExistsAPI(filename))
                                         {
@@ -939,7 +937,7 @@ namespace SPCommon
                                         Directory.CreateDirectory(filedir);
                                     }
                                     // is folder
-                                    if (int.Parse(item[INTERNAL_FSOBJ_TYPE].ToString()) == 1)
+                                    if (int.Parse(item[INTERNAL_FSOBJ_TYPE].ToString()) == FOTypeFolder)
                                     {
                                         if (!Directory.Exists(filename))
                                         {
