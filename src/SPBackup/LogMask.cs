@@ -115,12 +115,12 @@ namespace SPBackup
             // ユーザープロファイルのパスをマスク後のユーザー名のパスへ置き換え
             try
             {
-                string codeStr = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
-                if (!string.IsNullOrEmpty(codeStr))
+                string profilePath = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
+                if (!string.IsNullOrEmpty(profilePath))
                 {
                     // Runs after the user name is registered, so Lookup returns the user_ alias.
                     // If that registration failed, the real user name is used.
-                    Register(NormalizePath(codeStr), "C:\\Users\\" + Lookup(Environment.UserName));
+                    Register(NormalizePath(profilePath), "C:\\Users\\" + Lookup(Environment.UserName));
                 }
             }
             catch { }
