@@ -34,7 +34,7 @@ namespace SPBackup
             mapPathOut = null;
             string exeDir = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location);
             // ログフォルダは実行ファイルと同じ場所の TELVOLIXLogs です
-            string logDir = Path.Combine(exeDir, "TELVOLIXLogs");
+            string logDir = Path.Combine(exeDir, SPCommon.SPOther.LOG_FOLDER);
 
             LogMask mask = new LogMask();
             // The aliases are built from the settings before the certificate is read, so the
@@ -171,7 +171,7 @@ namespace SPBackup
 
         private static void WriteMaskedConfig(string outputPath, string exeDir, LogMask mask)
         {
-            string src = Path.Combine(exeDir, "TELVOLIXConfig.xml");
+            string src = Path.Combine(exeDir, SPCommon.ConnectValues.CONFIG_FILE);
             if (!File.Exists(src))
             {
                 return;
