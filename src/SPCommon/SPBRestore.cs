@@ -725,7 +725,7 @@ namespace SPCommon
                     // fractions of a second are dropped. A 1.9 s gap gives 19,000,000 / 10,000,000
                     // = 1 and counts as the same time; a 2.0 s gap gives 2 and leads to an
                     // overwrite.
-                    long diff = Math.Abs((System.IO.File.GetLastWriteTimeUtc(localPath) - spTime).Ticks) / 10000000L;
+                    long diff = Math.Abs((System.IO.File.GetLastWriteTimeUtc(localPath) - spTime).Ticks) / TimeSpan.TicksPerSecond;
                     if (diff <= 1)   // 差が 1 秒以内（秒未満は切り捨て）は同じ日時とみなす
                     {
                         Info(spFolderSR + "/" + name + " - " + MultiCommon.CultureControl.GetResString("CLS_RST_SKIPSAMETIME"));
